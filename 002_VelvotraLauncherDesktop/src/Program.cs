@@ -1,0 +1,46 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Media;
+
+namespace Velvotra.Launcher.Desktop;
+
+public static class Program
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>()
+            .UsePlatformDetect()
+            .LogToTrace();
+
+    [STAThread]
+    public static void Main(string[] args)
+    {
+        try
+        {
+            BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+        }
+        catch (Exception e)
+        {
+            // The window did not come up: say so instead of exiting in silence.
+            var message = "Velvotra could not open: " + e.Message;
+            // The outer message alone may not name the cause, so the inner one is added.
+            if (e.InnerException != null) message += "\n" + e.InnerException.Message;
+            var window = new Window
+            {
+                Title = "Velvotra",
+                Width = 560,
+                Height = 180,
+                Content = new TextBlock
+                {
+                    Text = message,
+                    Foreground = new SolidColorBrush(Color.Parse("#cdd6f4")),
+                    TextWrapping = TextWrapping.Wrap,
+                    Margin = new Avalonia.Thickness(20),
+                },
+            };
+            // A fresh setup that does not start the desktop lifetime. Run shows the error window
+            // and returns when it closes; with no instance, nothing is shown.
+            var app = AppBuilder.Configure<App>().UsePlatformDetect().SetupWithoutStarting();
+            app.Instance?.Run(window);
+        }
+    }
+}
