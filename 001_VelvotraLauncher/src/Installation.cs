@@ -174,6 +174,108 @@ public sealed class Installation {
         return bytes;
     }
 
+    /// <summary>
+    /// Installs a verified release into a new version folder and makes it current. Each distinct chunk comes from
+    /// the cache, then from an installed file under the same path, then from the feed; the cache keeps what a
+    /// cancelled try fetched. Player files are carried over, the old current becomes previous (a repair of the
+    /// current release keeps the previous one), and the cache and old versions are cleared afterwards.
+    /// </summary>
+    public async Task Apply(VerifiedRelease release, Uri feed, Download download, IProgress<UpdateProgress>? progress,
+        CancellationToken token) {
+        using var guard = Lock();
+        RequireClosed();
+        var state = State;
+        var verified = Wire.Verify(release.Envelope, Trust, Platform, state.HighestSequence, false, Product);
+        var need = RequiredFreeSpaceFor(verified);
+        if (FreeSpace(Root) is { } free && free < need)
+            throw new IOException($"Not enough free space: the update needs {need / 1048576} MB and the drive has {free / 1048576} MB.");
+        PruneLocked(state, partialOnly: true);
+
+        // Gather every distinct chunk into the cache, verified.
+        var cache = Path.Combine(Root, "cache");
+        Directory.CreateDirectory(cache);
+        // Chunks no installed release holds are the ones DownloadEstimate counts; installed files under the same
+        // path are read where they hold a chunk.
+        var estimated = new HashSet<string>(verified.Release.Files.SelectMany(f => f.Chunks).Select(c => c.Hash), StringComparer.Ordinal);
+        var paths = new HashSet<string>(verified.Release.Files.Select(f => f.Path), StringComparer.Ordinal);
+        var sources = new Dictionary<string, (string File, long Offset)>(StringComparer.Ordinal);
+        foreach (var installed in InstalledReleases(state)) {
+            var root = Locate(state.Current?.ManifestId == installed.Id ? state.Current : state.Previous)!;
+            foreach (var f in installed.Release.Files) {
+                long offset = 0;
+                foreach (var c in f.Chunks) {
+                    estimated.Remove(c.Hash);
+                    if (paths.Contains(f.Path)) sources.TryAdd(c.Hash, (Paths.Under(root, f.Path), offset));
+                    offset += c.Size;
+                }
+            }
+        }
+        long downloaded = 0;
+        foreach (var (file, chunk) in verified.Release.Files.SelectMany(f => f.Chunks.Select(c => (f, c))).DistinctBy(x => x.c.Hash)) {
+            token.ThrowIfCancellationRequested();
+            var cached = Paths.Under(cache, chunk.Hash);
+            if (File.Exists(cached) && Wire.HashFileSync(cached) == chunk.Hash) {
+                if (estimated.Contains(chunk.Hash)) downloaded += chunk.DownloadSize;
+                continue;
+            }
+            if (sources.TryGetValue(chunk.Hash, out var source) && ReadAt(source.File, source.Offset, chunk.Size) is { } piece
+                && Wire.Hash(piece) == chunk.Hash) {
+                Paths.AtomicWrite(cached, piece);
+                continue;
+            }
+            progress?.Report(new(downloaded, "Downloading " + file.Path));
+            var data = await download.ChunkData(new Uri(feed, "chunks/" + chunk.DownloadHash), chunk.DownloadSize, token);
+            if (data.Length != chunk.DownloadSize || Wire.Hash(data) != chunk.DownloadHash)
+                throw new InvalidDataException("A downloaded piece of " + file.Path + " failed its check.");
+            var decoded = Wire.DecodeChunk(data, chunk.Size);
+            if (Wire.Hash(decoded) != chunk.Hash) throw new InvalidDataException("A downloaded piece of " + file.Path + " failed its check.");
+            Paths.AtomicWrite(cached, decoded);
+            downloaded += chunk.DownloadSize;
+            progress?.Report(new(downloaded, "Downloading " + file.Path));
+        }
+        progress?.Report(new(downloaded, "Ready to install " + verified.Release.Version));
+
+        // A new version folder, file by file; the signed release written last marks it complete.
+        var name = verified.Release.Sequence + "-" + verified.Id[..12];
+        var folder = Path.Combine(Root, "versions", name);
+        if (Directory.Exists(folder)) folder += "-" + Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(4));
+        foreach (var f in verified.Release.Files) {
+            token.ThrowIfCancellationRequested();
+            var path = Paths.Under(folder, f.Path);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            await using (var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
+                foreach (var c in f.Chunks) await output.WriteAsync(await File.ReadAllBytesAsync(Paths.Under(cache, c.Hash), token), token);
+            }
+            if (f.Executable && !OperatingSystem.IsWindows())
+                File.SetUnixFileMode(path, File.GetUnixFileMode(path) | UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
+            if (await Wire.HashFile(path, token) != f.Hash) throw new InvalidDataException("The installed file " + f.Path + " failed its check.");
+            progress?.Report(new(downloaded, "Verified " + f.Path));
+        }
+        foreach (var source in ExtraSources(state)) CopyExtras(source, folder, token);
+        Paths.AtomicWrite(Paths.Under(folder, "release.signed.json"), verified.Envelope);
+
+        token.ThrowIfCancellationRequested();
+        RequireClosed();
+        var now = State;
+        var repair = now.Current?.ManifestId == verified.Id;
+        Save(now with { Current = new(folder, verified.Release.EntryPoint, verified.Release.Version, verified.Id),
+            Previous = repair ? now.Previous : now.Current });
+        ClearCache();
+        PruneLocked(State);
+    }
+
+    // The bytes of one installed chunk, or null when the file is shorter or unreadable.
+    private static byte[]? ReadAt(string file, long offset, long size) {
+        try {
+            using var input = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            input.Position = offset;
+            var bytes = new byte[size];
+            return input.ReadAtLeast(bytes, bytes.Length, false) == size ? bytes : null;
+        } catch (Exception e) when (e is IOException or UnauthorizedAccessException) {
+            return null;
+        }
+    }
+
     public long DownloadEstimate(VerifiedRelease release) {
         var have = new HashSet<string>(StringComparer.Ordinal);
         foreach (var installed in InstalledReleases(State))

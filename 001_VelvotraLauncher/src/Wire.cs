@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -191,6 +192,25 @@ public static class Wire
 		}
 		// The payload digest identifies exactly the signed bytes that were verified.
 		return new VerifiedRelease(r, envelope, Hash(payload));
+	}
+
+	/// <summary>The download form of a decoded chunk: raw deflate at a fixed level, so equal chunks always encode
+	/// to equal bytes.</summary>
+	public static byte[] EncodeChunk(ReadOnlySpan<byte> chunk)
+	{
+		using var output = new MemoryStream();
+		using (var deflate = new DeflateStream(output, CompressionLevel.SmallestSize, true)) deflate.Write(chunk);
+		return output.ToArray();
+	}
+
+	/// <summary>Decodes a downloaded chunk, refusing data that expands past the size the release gives.</summary>
+	public static byte[] DecodeChunk(byte[] data, long size)
+	{
+		using var deflate = new DeflateStream(new MemoryStream(data), CompressionMode.Decompress);
+		var chunk = new byte[size];
+		if (deflate.ReadAtLeast(chunk, chunk.Length, false) != size || deflate.ReadByte() != -1)
+			throw new InvalidDataException("A downloaded chunk does not decode to its size.");
+		return chunk;
 	}
 
 	public static string LauncherEntry(string platform) => platform == "win-x64" ? "Velvotra.exe" : "Velvotra";

@@ -1,4 +1,4 @@
-using Velvotra.Core;
+using Velvotra.Launcher;
 
 namespace Velvotra.Launcher.Desktop;
 

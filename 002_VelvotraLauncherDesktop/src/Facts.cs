@@ -1,4 +1,4 @@
-using Launcher.Core;
+using Velvotra.Launcher;
 
 namespace Velvotra.Launcher.Desktop;
 

@@ -1,5 +1,5 @@
 using System.Globalization;
-using Velvotra.Core;
+using Velvotra.Launcher;
 
 namespace Velvotra.Launcher.Desktop;
 
@@ -67,7 +67,7 @@ public static class LauncherScreens
     [
         new("whatsnew", "What's new", "", true),
         new("logs", "Open log folder", "", true),
-        new(""),
+        new("", ""),
         new("about", "About Velvotra", "", true),
     ];
 
@@ -84,9 +84,9 @@ public static class LauncherScreens
             new("find", "Find existing game…", "", idle),
             new("verify", "Verify / repair", "", idle && installed && f.HasManifest),
             new("previous", f.Previous is null ? "Previous version" : $"Previous version ({f.Previous})", "", idle && f.Previous is not null),
-            new(""),
+            new("", ""),
             new("offline", "Play offline", "", idle && installed),
-            new(""),
+            new("", ""),
             new("exit", "Exit", "Alt+F4"),
         ];
     }
@@ -123,7 +123,7 @@ public static class LauncherScreens
                 Heading = "Checking for updates…",
                 Sub = $"Asking {f.Host} for the newest signed version. If it's slow, Play unlocks after 3 seconds.",
                 ReadOuts = [new("Installed", installed, ""), new("Channel", f.Channel, "")],
-                Bar = new Bar(0, progress: true, note: f.Unlocked
+                Bar = new Bar(0, Sweep: true, Detail: f.Unlocked
                     ? "Still checking. Play starts offline now; online opens once a check succeeds."
                     : "Usually under a second."),
                 Buttons = [new("play", "Play", true, f.Unlocked && f.Installed is not null, f.Unlocked && f.Installed is not null)],
@@ -163,7 +163,7 @@ public static class LauncherScreens
                 Heading = $"Verifying {lat}…",
                 Sub = $"Checking all {f.FilesTotal} files against the signed release before switching over.",
                 ReadOuts = [new("Checked", $"{f.FilesDone} of {f.FilesTotal} files", ""), new("Signed", $"key {f.Key}", "")],
-                Bar = new Bar(f.FilesTotal == 0 ? 0 : (int)Math.Floor(32.0 * f.FilesDone / f.FilesTotal), note: f.CurrentFile),
+                Bar = new Bar(f.FilesTotal == 0 ? 0 : (int)Math.Floor(32.0 * f.FilesDone / f.FilesTotal), Detail: f.CurrentFile),
                 Buttons = [new("cancel", "Cancel", false, f.CanCancel), new("busy", "Verifying…", true, false, false)],
                 Status1 = status1, Status2 = "Verifying the new version", Led = ok.Led, Status3 = ok.Text,
             },
@@ -173,7 +173,7 @@ public static class LauncherScreens
                 Heading = $"{lat} is installed",
                 Sub = f.Previous is null ? "Click Play when you're ready." : $"Click Play when you're ready. {f.Previous} is kept as the previous version.",
                 ReadOuts = [new("Installed", lat, ""), f.Previous is null ? new ReadOut("Signed", $"key {f.Key}", "") : new("Previous", f.Previous, "· kept")],
-                Bar = new Bar(32, note: "Done in " + Ago(f.Elapsed) + $" · {MB(f.Received)} downloaded, {f.FilesTotal} files verified."),
+                Bar = new Bar(32, Detail: "Done in " + Ago(f.Elapsed) + $" · {MB(f.Received)} downloaded, {f.FilesTotal} files verified."),
                 Buttons = [new("play", "Play", true, true, true)],
                 Status1 = lat + " installed", Status2 = key, Led = ok.Led, Status3 = ok.Text,
             },
@@ -231,7 +231,7 @@ public static class LauncherScreens
                 Sub = f.GamePending ? "It restarts by itself when it's ready, then updates the game." : "It restarts by itself when it's ready. Your game isn't changed.",
                 ReadOuts = [new("Program", Wire.LauncherVersion, ""), new("New", f.LauncherNew ?? "", "")],
                 Bar = new Bar((int)Math.Round(32.0 * (f.ReceivedTotal == 0 ? 0.0 : Math.Min(1.0, (double)f.Received / f.ReceivedTotal))),
-                    note: $"{MB(f.Received)} downloaded · every piece is checked as it arrives."),
+                    Detail: $"{MB(f.Received)} downloaded · every piece is checked as it arrives."),
                 Buttons = [new("cancel", "Cancel", false, true), new("busy", "Updating…", true, false, false)],
                 Status1 = status1, Status2 = $"Downloading from {f.Host}", Led = ok.Led, Status3 = ok.Text,
             },
@@ -241,7 +241,7 @@ public static class LauncherScreens
                 Heading = "Waiting for Velvotra to close…",
                 Sub = "The update starts as soon as the game has closed.",
                 ReadOuts = [new("Installed", installed, ""), new("Channel", f.Channel, "")],
-                Bar = new Bar(0, progress: true, note: "Restart & update from the game."),
+                Bar = new Bar(0, Sweep: true, Detail: "Restart & update from the game."),
                 Buttons = [new("busy", "Update", true, false, false)],
                 Status1 = status1, Status2 = f.Host, Status3 = "Waiting…",
             },
@@ -260,7 +260,7 @@ public static class LauncherScreens
                 Heading = f.Skip ? "Up to date · starting Velvotra…" : "Starting Velvotra…",
                 Sub = f.Skip ? "\"Skip this window when up to date\" is on: the window closes as the game opens. It stays for an update or a problem." : "The window closes as the game opens.",
                 ReadOuts = [new("Installed", installed, ""), new("Latest", lat.Length > 0 ? lat : installed, lat.Length > 0 ? "· signed" : "")],
-                Bar = new Bar(32, note: "Hold Shift while starting Velvotra to keep this window open."),
+                Bar = new Bar(32, Detail: "Hold Shift while starting Velvotra to keep this window open."),
                 Buttons = [new("play", "Play", true, false, true)],
                 Status1 = status1, Status2 = "Starting the game", Led = ok.Led, Status3 = ok.Text,
             },
@@ -288,7 +288,7 @@ public static class LauncherScreens
                 Heading = f.BusyHeading,
                 Sub = f.BusySub,
                 ReadOuts = [new("Installed", installed, ""), new("Channel", f.Channel, "")],
-                Bar = new Bar(0, progress: true, note: f.BusyDetail),
+                Bar = new Bar(0, Sweep: true, Detail: f.BusyDetail),
                 Buttons = [new("busy", "Working…", true, false, false)],
                 Status1 = status1, Status2 = f.BusyHeading.TrimEnd('…'), Status3 = "Busy",
             },
@@ -388,7 +388,7 @@ public static class LauncherScreens
             Heading = $"Updating to {neu}…",
             Sub = "Downloading the changed parts. Cancel keeps what's already downloaded, so the next try carries on from here.",
             ReadOuts = [new("Downloaded", $"{MB(f.Received).Replace(" MB", "")} of {MB(f.ReceivedTotal)}", ""), new("", speed, left is null ? "" : $"· about {Ago(left.Value)} left")],
-            Bar = new Bar((int)Math.Floor(32 * frac), note: $"{pct}% · every piece is checked as it arrives."),
+            Bar = new Bar((int)Math.Floor(32 * frac), Detail: $"{pct}% · every piece is checked as it arrives."),
             Buttons = [new("cancel", "Cancel", false, f.CanCancel, false), new("busy", $"Updating {pct}%", true, false, false)],
             Status1 = installedText, Status2 = $"Downloading from {f.Host}", Led = Led.Green, Status3 = "Online",
         };

@@ -169,8 +169,7 @@ public sealed class LauncherView : Control
         // A one-pixel-wide column of the strip is stretched across the whole width.
         g.DrawImage(bar, new Rect(0, 0, 1, 30), new Rect(X0, Y0, WW, 30));
         g.DrawImage(Kit.Image("capicon.png"), new Rect(7, 6, 20, 20));
-        Kit.Draw(g, this.state.Title, 15, true, Colors.White, left: 32, top: 8, height: 18,
-            shadow: Kit.A(0, 0, 0, 0.55), shadowGap: 1, stroke: 1, grey: 0.35);
+        Kit.Draw(g, this.state.Title, 15, true, Colors.White, 32, 8, 18, shadow: Kit.A(0, 0, 0, 0.55), sy: 1);
 
         // The caption region leaves the right 60 points to the window buttons. Those are
         // registered after it, so they win anyway.
@@ -198,7 +197,7 @@ public sealed class LauncherView : Control
         double x = X0 + 4;
         foreach ((var id, var label) in new (string, string)[] { ("game", "Game"), ("help", "Help") })
         {
-            double w = Kit.Width(label, 14) + 18;
+            double w = Kit.Width(label, 14, false) + 18;
             var r = new Rect(x, top + 2, w, 22);
             if (this.OpenMenu == id)
             {
@@ -219,7 +218,7 @@ public sealed class LauncherView : Control
             x += w;
         }
 
-        double ts = Kit.Width(this.state.Tray, 13);
+        double ts = Kit.Width(this.state.Tray, 13, false);
         Kit.Draw(g, this.state.Tray, 13, false, Kit.Muted, WW + X0 - ts - 12, top, 26);
     }
 
@@ -472,7 +471,7 @@ public sealed class LauncherView : Control
             spans.Add(new(0, num.Length, Kit.Run(14, true, Kit.AccHi)));
             // Spaces pad the number to about an 18-point column, with at least one. A number 12
             // wide with spaces 4 wide gives round(1.5) = 2.
-            int spaces = Math.Max(1, (int)Math.Round((18 - Kit.Width(num, 14, true)) / Kit.Width(" ", 14)));
+            int spaces = Math.Max(1, (int)Math.Round((18 - Kit.Width(num, 14, true)) / Kit.Width(" ", 14, false)));
             prefix += new string(' ', spaces);
         }
         if (p.Key.Length > 0)
@@ -580,9 +579,9 @@ public sealed class LauncherView : Control
         double top = Y0 + 598;
         double left = X0 + 4;
         double right = X0 + WW - 4;
-        double c1 = Kit.Width(this.state.Status1, 13) + 16;
+        double c1 = Kit.Width(this.state.Status1, 13, false) + 16;
         bool lit = this.state.Led != Led.None;
-        double c3 = Kit.Width(this.state.Status3, 13) + 16 + (lit ? 16 : 0);
+        double c3 = Kit.Width(this.state.Status3, 13, false) + 16 + (lit ? 16 : 0);
         // The middle pane takes whatever is left after the outer panes and the two 3-point gaps.
         double c2 = right - left - c1 - c3 - 6;
 
@@ -640,7 +639,7 @@ public sealed class LauncherView : Control
             {
                 // 26 is the label indent, 24 the gap before the key and 12 the right margin,
                 // matching the drawing below. The extra 6 covers the 3-point inset on each side.
-                width = Math.Max(width, 26 + Kit.Width(item.Label, 14) + (item.Key.Length > 0 ? 24 + Kit.Width(item.Key, 14) : 0) + 12 + 6);
+                width = Math.Max(width, 26 + Kit.Width(item.Label, 14, false) + (item.Key.Length > 0 ? 24 + Kit.Width(item.Key, 14, false) : 0) + 12 + 6);
             }
         }
 
@@ -654,7 +653,7 @@ public sealed class LauncherView : Control
 
         // The indent equals the width of the Game title in MenuBar, so the help drop-down opens
         // under its own title.
-        double indent = this.OpenMenu == "help" ? Kit.Width("Game", 14) + 18 : 0;
+        double indent = this.OpenMenu == "help" ? Kit.Width("Game", 14, false) + 18 : 0;
         // Y0 + 54 is the bottom of a menu title: strip top Y0 + 30, plus 2, plus 22.
         return new(X0 + 4 + indent, Y0 + 54, width, height);
     }
@@ -701,7 +700,7 @@ public sealed class LauncherView : Control
             Kit.Draw(g, item.Label, 14, false, color, row.X + 26, y, 26);
             if (item.Key.Length > 0)
             {
-                double keyw = Kit.Width(item.Key, 14);
+                double keyw = Kit.Width(item.Key, 14, false);
                 Kit.Draw(g, item.Key, 14, false, bar ? Kit.C("#e8eef6") : Kit.Muted, row.Right - 12 - keyw, y, 26);
             }
             this.Hit(row, "item:" + at, item.Enabled);

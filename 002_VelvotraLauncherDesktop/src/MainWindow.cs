@@ -235,12 +235,12 @@ public sealed class MainWindow : Window
                     if (linger > TimeSpan.Zero) await Task.Delay(linger);
                     // Shift is read again after the wait, so pressing it during the linger falls
                     // through to the UpToDate screen.
-                    if (!this.shiftHeld && !LauncherContext.ShiftHeld()) { await this.Play(LaunchMode.Normal); break; }
+                    if (!this.shiftHeld && !LauncherContext.ShiftHeld()) { await this.Play(LaunchMode.Online); break; }
                 }
                 this.Show(f with { Phase = Phase.UpToDate });
                 break;
             case CheckStatus.UpdateAvailable:
-                this.Show(f with { Phase = f.Installed is null ? Phase.InstallAvailable : Phase.UpdateAvailable });
+                this.Show(f with { Phase = f.Installed is null ? Phase.NotInstalled : Phase.UpdateAvailable });
                 // --update-now installs automatically only over an existing install or right after
                 // a self-update. A fresh install only shows the install screen.
                 if (updateNow && (f.Installed is not null || this.ctx!.SelfUpdated is not null)) await this.Update();
@@ -261,7 +261,7 @@ public sealed class MainWindow : Window
                 if (updateNow) await this.LauncherUpdate();
                 break;
             case CheckStatus.BackupOnly:
-                this.Show(f with { Phase = f.Installed is null ? Phase.InstallOffline : Phase.UpdateServiceOffline });
+                this.Show(f with { Phase = f.Installed is null ? Phase.NoGameOffline : Phase.Offline });
                 break;
             case CheckStatus.Weak:
                 this.Show(f with { Phase = Phase.VerifyFailed, FailCode = failCode, FailReason = failReason, FailSentence = failSentence });
@@ -314,7 +314,7 @@ public sealed class MainWindow : Window
             case "play":
                 // Play during a check launches Unchecked at once rather than waiting for the
                 // result.
-                if (this.facts.Phase == Phase.Checking) await this.Play(LaunchMode.Unchecked);
+                if (this.facts.Phase == Phase.Checking) await this.Play(LaunchMode.OfflineUnlockable);
                 else if (this.status == CheckStatus.UpToDate)
                 {
                     // A result older than 2 minutes is re-checked first. If the status is no
@@ -324,12 +324,12 @@ public sealed class MainWindow : Window
                         await this.CheckFlow(updateNow: false, allowSkip: false);   // the result is older than 2 minutes; re-ask first
                         if (this.status != CheckStatus.UpToDate) return;
                     }
-                    await this.Play(LaunchMode.Normal);
+                    await this.Play(LaunchMode.Online);
                 }
                 else await this.Play(LaunchPolicy.ModeFor(this.status));
                 break;
             // An unfinished check counts as refused too, so the offline action behaves the same way before and while a check is in flight.
-            case "offline": await this.Play(this.facts.Phase is Phase.Checking or Phase.UpdateServiceOffline or Phase.VerifyFailed or Phase.Problem || this.status != CheckStatus.UpToDate ? LaunchPolicy.ModeFor(this.status) : LaunchMode.Offline); break;
+            case "offline": await this.Play(this.facts.Phase is Phase.Checking or Phase.Offline or Phase.VerifyFailed or Phase.Problem || this.status != CheckStatus.UpToDate ? LaunchPolicy.ModeFor(this.status) : LaunchMode.Offline); break;
             case "retry": await this.CheckFlow(false, allowSkip: false); break;
             case "update":
                 // GameStillRunning is shown when --update-now arrived while the game was still running.
@@ -388,10 +388,10 @@ public sealed class MainWindow : Window
         {
             // The release is passed only for a Normal launch. The returned handle is disposed on
             // every exit from this block, including the close path.
-            using (this.ctx!.Game.Play(mode == LaunchMode.Normal ? this.available : null, mode, true))
+            using (this.ctx!.Game.Play(mode == LaunchMode.Online ? this.available : null, mode, true))
             {
                 LauncherLog.Write($"Game started ({mode})");
-                this.Show(this.facts with { Phase = Phase.Starting, Latest = this.facts.Latest ?? this.facts.Installed, Note = mode == LaunchMode.Normal ? "" : "Offline for now: online opens once a check succeeds." });
+                this.Show(this.facts with { Phase = Phase.Starting, Latest = this.facts.Latest ?? this.facts.Installed, Note = mode == LaunchMode.Online ? "" : "Offline for now: online opens once a check succeeds." });
                 // The game gets sixty seconds to open its window; after that the condition is reported.
                 Stopwatch clock = Stopwatch.StartNew();
                 // The game is polled every 250 ms, up to 240 times in 60 s.
@@ -448,13 +448,13 @@ public sealed class MainWindow : Window
                 // repeats, FilesDone counts distinct files.
                 if (p.Message.StartsWith("Verified ", StringComparison.Ordinal)) verified.Add(p.Message[9..]);
                 // The phase reads Downloading until received reaches the estimate or a "Ready"
-                // message arrives, and VerifyingHashes after that.
+                // message arrives, and Verifying after that.
                 bool downloading = received < total && !p.Message.StartsWith("Ready", StringComparison.Ordinal);
                 // The current file is the text after the first space, and only for "Verified " and
                 // "Downloading " messages; otherwise it is empty.
                 string file = p.Message.StartsWith("Verified ", StringComparison.Ordinal) || p.Message.StartsWith("Downloading ", StringComparison.Ordinal) ? p.Message[(p.Message.IndexOf(' ') + 1)..] : "";
                 int done = verified.Count;
-                Dispatcher.UIThread.Post(() => this.Set(f => f with { Phase = downloading ? Phase.Downloading : Phase.VerifyingHashes, Received = received, Speed = speed, FilesDone = done, CurrentFile = file }));
+                Dispatcher.UIThread.Post(() => this.Set(f => f with { Phase = downloading ? Phase.Downloading : Phase.Verifying, Received = received, Speed = speed, FilesDone = done, CurrentFile = file }));
             }
         });
         bool ok = await this.Run(async token =>
