@@ -42,8 +42,8 @@ public static class Feed
 		foreach (var path in Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal))
 		{
 			var relative = Path.GetRelativePath(folder, path).Replace('\\', '/');
-			// Player files and a copied-in signed description are never part of a release.
-			if (Paths.IsPersonal(relative) || relative == "release.signed.json") continue;
+			// Player files, a copied-in signed description and what the stand-in game records are never part of a release.
+			if (Paths.IsPersonal(relative) || relative is "release.signed.json" or "arguments.txt") continue;
 			var bytes = File.ReadAllBytes(path);
 			var pieces = new List<Chunk>();
 			for (var offset = 0; offset < bytes.Length; offset += Wire.ChunkSize)
