@@ -6,7 +6,7 @@ namespace Velvotra.Launcher;
 /// http feed on this machine.</summary>
 public sealed class Download(bool test) : IDisposable
 {
-	private readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(100) };
+	private readonly HttpClient http = new();
 
 	public void ValidateUri(Uri uri)
 	{

@@ -22,7 +22,7 @@ public static class DesktopIntegration
     /// <summary>The folder the program sits in: the game installs inside it, next to the program.</summary>
     public static string DefaultDataFolder() => Path.GetDirectoryName(Environment.ProcessPath) ?? AppContext.BaseDirectory;
 
-    /// <summary>Where shortcuts go: the desktop and the applications menu, or inside the data folder in test mode.</summary>
+    /// <summary>Where shortcuts go: the desktop (where there is one) and the applications menu, or inside the data folder in test mode.</summary>
     public static List<string> Places(string data, bool test)
     {
         if (test) return [Path.Combine(data, "shortcuts")];
@@ -30,7 +30,8 @@ public static class DesktopIntegration
             return [Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Environment.GetFolderPath(Environment.SpecialFolder.Programs)];
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         var share = Environment.GetEnvironmentVariable("XDG_DATA_HOME") is { Length: > 0 } xdg ? xdg : Path.Combine(home, ".local", "share");
-        return [Path.Combine(home, "Desktop"), Path.Combine(share, "applications")];
+        var desktop = Path.Combine(home, "Desktop");
+        return Directory.Exists(desktop) ? [desktop, Path.Combine(share, "applications")] : [Path.Combine(share, "applications")];
     }
 
     /// <summary>A shortcut to the program in each place (a .url file on Windows, a desktop entry elsewhere, with
