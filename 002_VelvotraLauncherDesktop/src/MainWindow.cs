@@ -140,13 +140,8 @@ public sealed class MainWindow : Window
 
     private async Task Startup()
     {
-        if (this.ctx!.Feed is null)    // No endpoint: the flow stops here.
-        {
-            this.Show(this.Base() with { Phase = Phase.Problem, ProblemHeading = "Downloads aren't configured in this copy of Velvotra", ProblemSub = "Use Game > Find existing game… to play a game you already have." });
-            return;
-        }
         // If Velvotra was started to continue a game update, the game may still be running here.
-        if (this.ctx.UpdateNow && this.ctx.Game.IsGameRunning())
+        if (this.ctx!.UpdateNow && this.ctx.Game.IsGameRunning())
         {
             this.Show(this.Base() with { Phase = Phase.WaitingForGame });
             LauncherLog.Write("Waiting for the game to close (--update-now)");
@@ -165,6 +160,11 @@ public sealed class MainWindow : Window
     /// check is running returns at once.</summary>
     private async Task CheckFlow(bool updateNow, bool allowSkip, string note = "")
     {
+        if (this.ctx!.Feed is null)    // No endpoint: the flow stops here.
+        {
+            this.Show(this.Base() with { Phase = Phase.Problem, Note = note, ProblemHeading = "Downloads aren't configured in this copy of Velvotra", ProblemSub = "Use Game > Find existing game… to play a game you already have." });
+            return;
+        }
         if (this.checkRunning) return;
         this.checkRunning = true;
         this.status = CheckStatus.Unread;          // A check still in flight must not leave Play acting on the previous result.
@@ -302,9 +302,8 @@ public sealed class MainWindow : Window
 
     private async Task OnCommand(string id)
     {
-        if (this.ctx is null) return;
-        // While the game folder is refused, only closing and minimising answer.
-        if (this.ctx.Refusal is not null)
+        // With no context, or while the game folder is refused, only closing and minimising answer.
+        if (this.ctx is null || this.ctx.Refusal is not null)
         {
             if (id is "close" or "exit") this.Close(); else if (id == "min") this.WindowState = WindowState.Minimized;
             return;
