@@ -240,12 +240,12 @@ public static class Kit
     public static double Draw(DrawingContext g, string text, double size, bool bold, Color color, double x, double top,
         double box, Color? shadow = null, double sx = 0, double sy = 1, double maxWidth = double.PositiveInfinity, bool ellipsis = false, double? spacing = null)
     {
-        TextLayout line = Text(text, size, bold, S(color), maxWidth, ellipsis: ellipsis, spacing: spacing);
+        using TextLayout line = Text(text, size, bold, S(color), maxWidth, ellipsis: ellipsis, spacing: spacing);
         // Rounded to a whole unit. For example, top 10, box 24 and height 17 give 13.5, which
         // rounds to 14.
         double y = Math.Round(top + (box - line.Height) / 2);
         // This is a separate layout in the shadow color, drawn first so it sits behind the text.
-        if (shadow is Color hard) Text(text, size, bold, S(hard), maxWidth, ellipsis: ellipsis, spacing: spacing).Draw(g, new Point(x + sx, y + sy));
+        if (shadow is Color hard) using (TextLayout back = Text(text, size, bold, S(hard), maxWidth, ellipsis: ellipsis, spacing: spacing)) back.Draw(g, new Point(x + sx, y + sy));
         line.Draw(g, new Point(x, y));
         // This is the main line's width after any ellipsis trimming. The shadow offset is not
         // included.
@@ -257,7 +257,8 @@ public static class Kit
     {
         // The brush plays no part in measuring. Size, bold and spacing must match the Draw call
         // for the widths to agree.
-        return Text(text, size, bold, S(Ink), spacing: spacing).WidthIncludingTrailingWhitespace;
+        using TextLayout line = Text(text, size, bold, S(Ink), spacing: spacing);
+        return line.WidthIncludingTrailingWhitespace;
     }
 
     // Run properties for a styled span within a text layout.

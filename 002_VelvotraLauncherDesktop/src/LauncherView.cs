@@ -247,7 +247,7 @@ public sealed class LauncherView : Control
         Kit.Draw(g, this.state.Heading, 17, true, Colors.White, 63, y, 28, null, 0, 1, 550, true);
         y += 31;
 
-        Kit.Text(this.state.Sub, 14, false, Kit.S("#c9d0db"), 584, 19, null, true, true, null, 2).Draw(g, new(29, y + Offset19));
+        using (TextLayout sub = Kit.Text(this.state.Sub, 14, false, Kit.S("#c9d0db"), 584, 19, null, true, true, null, 2)) sub.Draw(g, new(29, y + Offset19));
         y += 48;
 
         // Two cells of 288 with an 8-point gap fill the 584-point row exactly.
@@ -348,6 +348,7 @@ public sealed class LauncherView : Control
             // The scroll bar takes 18 points. The notes are laid out again because the narrower
             // width can wrap into more lines, so overflow is worked out once more.
             content = content.WithWidth(pane.Width - 24 - 18);
+            lines.ForEach(l => l.Layout.Dispose());
             (lines, total) = Layout(content.Width);
             overflows = total > content.Height + 0.5;
         }
@@ -377,6 +378,7 @@ public sealed class LauncherView : Control
             }
             // The six-point gap between notes matches the one Layout counts into the total.
             py += height + 6;
+            layout.Dispose();
         }
 
         if (!scrolled)
@@ -421,7 +423,8 @@ public sealed class LauncherView : Control
         // The channel above and below the thumb pages up and down.
         this.Hit(new Rect(track.X, track.Y, 18, thumb.Y - track.Y), "scroll-pageup");
         this.Hit(new Rect(track.X, thumb.Bottom, 18, track.Bottom - thumb.Bottom), "scroll-pagedown");
-        this.Hit(pane, "pane");
+        // The pane stops at the scroll bar, so the arrows and the channel still take the pointer.
+        this.Hit(pane.WithWidth(pane.Width - 18), "pane");
     }
 
     // The scroll channel: a one-pixel checker of two greys.

@@ -381,8 +381,9 @@ public sealed class MainWindow : Window
 
     private async Task Play(LaunchMode mode)
     {
-        // An operation and a launch never overlap; each action checks work first.
+        // An operation and a launch never overlap; each action checks work first, and the launch holds it too.
         if (this.work is not null) return;         // An operation and a launch never run at once.
+        this.work = new CancellationTokenSource();
         try
         {
             // The release is passed only for a Normal launch. The returned handle is disposed on
@@ -396,7 +397,7 @@ public sealed class MainWindow : Window
                 // The game is polled every 250 ms, up to 240 times in 60 s.
                 while (clock.Elapsed < TimeSpan.FromSeconds(60))
                 {
-                    await Task.Delay(250);
+                    await Task.Delay(250, this.work.Token);
                     List<GameProcess> matches = GameProcesses.Matching(this.ctx.Game.GameRoots()).ToList();
                     // On Windows, success needs a process with a main window handle. Elsewhere any
                     // matching process counts once 3 s have passed.
@@ -407,7 +408,10 @@ public sealed class MainWindow : Window
                 return;
             }
         }
+        // Closing the window during the wait stops only the wait; the game goes on.
+        catch (OperationCanceledException) when (this.closing) { }
         catch (Exception e) { this.Problem("Velvotra didn't start", e); }
+        finally { this.work.Dispose(); this.work = null; if (this.closing) this.Close(); }
     }
 
     /// <summary>Downloads and installs the available game release, showing progress, speed and verified files.</summary>
