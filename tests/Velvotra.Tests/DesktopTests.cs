@@ -1,5 +1,10 @@
 using System.Net.Http;
+using System.Runtime.InteropServices;
 using System.Text.Json;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Velvotra.Launcher.Desktop;
 
 namespace Velvotra.Launcher.Tests;
@@ -79,6 +84,68 @@ public class LauncherScreensTests
 	{
 		Assert.Equal([new Para("FIXED", "crash on exit"), new Para("", "Fixed: x"), new Para("", "12:30 patch")],
 			LauncherScreens.NotesOf(["FIXED: crash on exit", "Fixed: x", "  ", "12:30 patch"]));
+	}
+}
+
+public class LauncherWindowTests
+{
+	public static AppBuilder BuildAvaloniaApp() =>
+		AppBuilder.Configure<App>().UseSkia().UseHarfBuzz().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+
+	private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(LauncherWindowTests));
+
+	[Fact]
+	public Task The_scroll_arrow_and_channel_scroll_notes_that_overflow() => Session.Dispatch(() =>
+	{
+		string[] notes = Enumerable.Range(1, 14).Select(i => $"NEW: note {i}, long enough to wrap onto a second line in the pane of the window.").ToArray();
+		var window = new Window { Width = LauncherView.W, Height = LauncherView.H, Content = new LauncherView { State = LauncherScreens.Build(new Facts { Phase = Phase.NotInstalled, Latest = "0.9", NotesTitle = "What's new in 0.9", Notes = notes }) } };
+		window.Show();
+		byte[] Frame()
+		{
+			using var frame = window.CaptureRenderedFrame()!.Lock();
+			var pixels = new byte[frame.RowBytes * frame.Size.Height];
+			Marshal.Copy(frame.Address, pixels, 0, pixels.Length);
+			return pixels;
+		}
+		// The down arrow, then the channel below the thumb.
+		foreach (var at in new Point[] { new(603, 520), new(603, 490) })
+		{
+			window.MouseMove(at);
+			byte[] before = Frame();
+			window.MouseDown(at, MouseButton.Left);
+			window.MouseUp(at, MouseButton.Left);
+			Assert.NotEqual(before, Frame());
+		}
+	}, CancellationToken.None);
+
+	[Fact]
+	public async Task Play_during_the_check_keeps_the_check_from_starting_the_game_again()
+	{
+		using var feed = new TestFeed();
+		var data = Path.Combine(feed.Work, "data");
+		var game = feed.Installation();
+		feed.Publish(feed.Game("v"), 1, "0.9");
+		await game.Apply(await game.Check(feed.Uri, feed.Download, default), feed.Uri, feed.Download, null, default);
+		string started = Path.Combine(game.State.Current!.Root, "started.txt");
+		File.WriteAllText(Path.Combine(game.State.Current.Root, "Velvotra.sh"), $"#!/bin/sh\necho >> '{started}'\n");
+		var package = Directory.CreateDirectory(Path.Combine(feed.Work, "launcher")).FullName;
+		File.WriteAllText(Path.Combine(package, "Velvotra"), "program");
+		File.SetUnixFileMode(Path.Combine(package, "Velvotra"), (UnixFileMode)0b111_101_101);
+		feed.Publish(package, 1, Wire.LauncherVersion, "velvotra-launcher");
+		SettingsStore.Save(data, new LauncherSettings { SkipWhenCurrent = true });
+		var context = new LauncherContext { Data = data, Bootstrap = new(feed.Uri.ToString(), feed.Trust), Feed = feed.Uri, Game = game, Self = new SelfUpdate(data, feed.Trust, "linux-x64"), Download = feed.Download, Args = [] };
+		string[] starts = await Session.Dispatch(async () =>
+		{
+			var window = new MainWindow(context, null);
+			window.Show();
+			// Game > Play offline while the check is out; the check then finds the game current and skips to Play.
+			window.KeyPress(Key.G, RawInputModifiers.Alt, PhysicalKey.G, "g");
+			foreach (var key in new[] { Key.Up, Key.Up, Key.Enter }) window.KeyPress(key, RawInputModifiers.None, PhysicalKey.None, null);
+			await Task.Delay(2000);
+			window.Close();
+			return File.ReadAllLines(started);
+		}, CancellationToken.None);
+		Assert.Single(starts);
 	}
 }
 
