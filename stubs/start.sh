@@ -8,7 +8,7 @@ cd "$(dirname "$0")/.."
 data=$(realpath -m "${1:-$HOME/velvotra-data}")
 work=$(realpath -m "${2:-$HOME/velvotra-feed}")
 port=${PORT:-8765}
-dotnet publish 002_VelvotraLauncherDesktop -c Release -r linux-x64 --self-contained false -p:PublishSingleFile=true \
+dotnet publish Velvotra.Launcher.Desktop -c Release -r linux-x64 --self-contained false -p:PublishSingleFile=true \
   -p:IncludeNativeLibrariesForSelfExtract=true -p:DebugType=none -o "$work/build" >/dev/null
 mkdir -p "$data" "$work/launcher"
 cp "$work/build/VelvotraLauncher" "$data/Velvotra"
