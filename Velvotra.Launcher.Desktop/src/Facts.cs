@@ -98,7 +98,7 @@ public sealed record Facts
 
     public string BusyDetail { get; init; } = "";
 
-    // Failure card text for panel 3.
+    // Failure card text for the Problem screen.
     public string ProblemHeading { get; init; } = "";
 
     public string ProblemSub { get; init; } = "";

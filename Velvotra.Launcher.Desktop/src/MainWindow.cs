@@ -311,8 +311,8 @@ public sealed class MainWindow : Window
         switch (id)
         {
             case "play":
-                // Play during a check launches Unchecked at once rather than waiting for the
-                // result.
+                // Play during a check launches OfflineUnlockable at once rather than waiting for
+                // the result.
                 if (this.facts.Phase == Phase.Checking) await this.Play(LaunchMode.OfflineUnlockable);
                 else if (this.status == CheckStatus.UpToDate)
                 {
@@ -386,7 +386,7 @@ public sealed class MainWindow : Window
         this.work = new CancellationTokenSource();
         try
         {
-            // The release is passed only for a Normal launch. The returned handle is disposed on
+            // The release is passed only for an Online launch. The returned handle is disposed on
             // every exit from this block, including the close path.
             using (this.ctx!.Game.Play(mode == LaunchMode.Online ? this.available : null, mode, true))
             {
@@ -512,7 +512,7 @@ public sealed class MainWindow : Window
         bool ok = await this.Run(async token =>
         {
             // ApplyAndRestart can return false without throwing; then failure stays null and the
-            // method returns at 456 without showing anything.
+            // method returns below without showing anything.
             restarted = await Task.Run(() => this.ctx!.Self.ApplyAndRestart(candidate, this.ctx.Feed!, this.ctx.Download, forward, reporter, token), token);
         }, e => failure = e);
         if (restarted)

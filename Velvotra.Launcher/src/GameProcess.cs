@@ -4,7 +4,7 @@ namespace Velvotra.Launcher;
 
 public sealed record GameProcess(string Name, string? Path, nint MainWindow = 0);
 
-/// <summary>Finds this game's processes system-wide so running players can never be missed (BE-010).</summary>
+/// <summary>Finds this game's processes system-wide so running players can never be missed.</summary>
 public static class GameProcesses
 {
 	/// <summary>Primary and uniquely named inner executables. Exact game names keep the separate

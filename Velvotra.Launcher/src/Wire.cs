@@ -98,7 +98,7 @@ public static class Wire
 		byte[] payload = Encode(release);
 		using RSA key = RSA.Create();
 		key.ImportFromPem(privatePem);
-		// CE-021: NIST-approved minimum for release signatures.
+		// NIST-approved minimum for release signatures.
 		if (key.KeySize < 3072) throw new InvalidDataException("Use a release signing key of at least 3072 bits.");
 		return Encode(new SignedRelease(keyId, Convert.ToBase64String(payload),
 			Convert.ToBase64String(key.SignData(payload, HashAlgorithmName.SHA256,
@@ -125,7 +125,7 @@ public static class Wire
 		// A sequence equal to the minimum is accepted; zero or negative never is.
 		if (r.Sequence < 1 || r.Sequence < minimumSequence)
 			throw new InvalidDataException("An older update was served. Your installation was kept.");
-		// CE-012: bound and sanitize release text shown by the launcher UI.
+		// Bound and sanitize release text shown by the launcher UI.
 		if (string.IsNullOrWhiteSpace(r.Version) || r.Version.Length > 80 || r.Version.Any(char.IsControl))
 			throw new InvalidDataException("Invalid release version.");
 		if (!Version.TryParse(r.MinimumLauncher, out var needed) || needed > Version.Parse(LauncherVersion))
@@ -143,7 +143,7 @@ public static class Wire
 		// description.
 		Dictionary<string, Chunk> chunks = new();
 		long total = 0;
-		// CE-018: sizes and hashes must be lower-case hexadecimal and within protocol limits.
+		// Sizes and hashes must be lower-case hexadecimal and within protocol limits.
 		foreach (GameFile f in r.Files)
 		{
 			Paths.Validate(f.Path);
