@@ -1,5 +1,3 @@
-using Velvotra.Launcher;
-
 namespace Velvotra.Launcher.Desktop;
 
 /// <summary>The update feed host and the trust setting the launcher starts with.</summary>

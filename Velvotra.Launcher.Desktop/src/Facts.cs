@@ -1,5 +1,3 @@
-using Velvotra.Launcher;
-
 namespace Velvotra.Launcher.Desktop;
 
 /// <summary>One thing everybody reads: the launcher's whole state, computed in

@@ -1,5 +1,4 @@
 using System.Globalization;
-using Velvotra.Launcher;
 
 namespace Velvotra.Launcher.Desktop;
 

@@ -1,19 +1,9 @@
-using System;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
-using System.Net.Http;
-using System.Threading;
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
-using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using Velvotra.Launcher.Desktop;
-using System.Threading.Tasks;
-using System.Runtime.CompilerServices;
+
 namespace Velvotra.Launcher.Desktop;
 
 /// <summary>The launcher window: checks for updates of Velvotra and the game, installs them and starts the game.</summary>

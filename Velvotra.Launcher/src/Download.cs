@@ -1,5 +1,3 @@
-using System.Net.Http;
-
 namespace Velvotra.Launcher;
 
 /// <summary>Fetches update descriptions and chunks. Only https is used, except in test mode, which also admits an

@@ -3,7 +3,6 @@
 // RSA key of 3072 bits that it generates, and serves the feed folder on 127.0.0.1. It also makes the stand-in game.
 using System.Net;
 using System.Security.Cryptography;
-using System.Text;
 
 namespace Velvotra.Launcher.Stubs;
 
