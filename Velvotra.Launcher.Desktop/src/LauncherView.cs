@@ -21,7 +21,6 @@ public sealed class LauncherView : Control
 
     // Window origin (the border) and client size.
     private const double X0 = 1, Y0 = 1, WW = W - 2, WH = H - 2;
-    private const double Offset19 = 0;
     private static readonly HashSet<string> Reported = [];
 
     private ViewState state = new();
@@ -243,7 +242,7 @@ public sealed class LauncherView : Control
         Kit.Draw(g, this.state.Heading, 17, true, Colors.White, 63, y, 28, null, 0, 1, 550, true);
         y += 31;
 
-        using (TextLayout sub = Kit.Text(this.state.Sub, 14, false, Kit.S("#c9d0db"), 584, 19, null, true, true, null, 2)) sub.Draw(g, new(29, y + Offset19));
+        using (TextLayout sub = Kit.Text(this.state.Sub, 14, false, Kit.S("#c9d0db"), 584, 19, null, true, true, null, 2)) sub.Draw(g, new(29, y));
         y += 48;
 
         // Two cells of 288 with an 8-point gap fill the 584-point row exactly.
@@ -368,7 +367,7 @@ public sealed class LauncherView : Control
                 // not clipped.
                 if (ly >= pane.Y + 2 - 0.5 && ly + line.Height <= foot + 0.5)
                 {
-                    line.Draw(g, new Point(content.X, ly + Offset19));
+                    line.Draw(g, new Point(content.X, ly));
                 }
                 ly += line.Height;
             }
@@ -442,17 +441,15 @@ public sealed class LauncherView : Control
     // A five-row triangle pointing up, or down when flipped.
     private static void Arrow(DrawingContext g, Rect r, bool down)
     {
-        var white = Kit.S("#e8ecf2");
+        var white = Kit.S(Kit.Ink);
         for (int row = 0; row < 5; row++)
         {
             int width = 1 + 2 * row;
             // Row 0 is the one-pixel tip. Flipping reverses the row order so the tip ends up at
             // the bottom.
             double y = down ? r.Y + 6 + (4 - row) : r.Y + 6 + row;
-            const double top = 0.5;
-            // The two half-point terms cancel, so each row is centred near r.X + 9.5. Row 4 spans
-            // r.X + 5 to r.X + 14.
-            Kit.Fill(g, r.X + 9 - row - top + 0.5, y, width, 1, white);
+            // Each row is centred near r.X + 9.5. Row 4 spans r.X + 5 to r.X + 14.
+            Kit.Fill(g, r.X + 9 - row, y, width, 1, white);
         }
     }
 

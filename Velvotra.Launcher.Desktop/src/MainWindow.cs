@@ -26,8 +26,8 @@ public sealed class MainWindow : Window
     {
         this.ctx = context;
         this.Title = "Velvotra";
-        this.Width = 642;
-        this.Height = 628;
+        this.Width = LauncherView.W;
+        this.Height = LauncherView.H;
         this.CanResize = false;
         this.WindowDecorations = WindowDecorations.None;
         this.WindowStartupLocation = WindowStartupLocation.CenterScreen;
@@ -167,7 +167,7 @@ public sealed class MainWindow : Window
         using CancellationTokenSource clock = new(TimeSpan.FromSeconds(60));
         // If the check is still unread and the Checking screen is still up after 3 s, the screen
         // is unlocked. The timer is disposed in finally so it cannot fire after the check ends.
-        IDisposable? unlock = DispatcherTimer.RunOnce(delegate { if (this.status == CheckStatus.Unread && this.facts.Phase == Phase.Checking) this.Show(this.facts with { Unlocked = true }); }, TimeSpan.FromSeconds(3));
+        IDisposable unlock = DispatcherTimer.RunOnce(delegate { if (this.status == CheckStatus.Unread && this.facts.Phase == Phase.Checking) this.Show(this.facts with { Unlocked = true }); }, TimeSpan.FromSeconds(3));
         string failCode = "", failReason = "", failSentence = "";
         try
         {
@@ -207,7 +207,7 @@ public sealed class MainWindow : Window
             (failCode, failReason, failSentence) = DescribeCheckFailure(e);
             LauncherLog.Write($"Check failed ({this.status}, {failCode}): {e.Message}");
         }
-        finally { unlock!.Dispose(); this.checkRunning = false; }
+        finally { unlock.Dispose(); this.checkRunning = false; }
         Facts f = this.Base() with { Note = note, Unlocked = true };
         if (this.status is CheckStatus.UpToDate or CheckStatus.UpdateAvailable or CheckStatus.LauncherUpdateAvailable)
             f = f with { Latest = this.available?.Release.Version, DownloadBytes = this.available is null ? 0 : this.ctx.Game.DownloadEstimate(this.available) };
@@ -310,7 +310,7 @@ public sealed class MainWindow : Window
                     // longer UpToDate, CheckFlow has already shown the new screen, so Play stops.
                     if (DateTime.UtcNow - this.checkedAt > TimeSpan.FromMinutes(2))
                     {
-                        await this.CheckFlow(updateNow: false, allowSkip: false);   // the result is older than 2 minutes; re-ask first
+                        await this.CheckFlow(updateNow: false, allowSkip: false);
                         if (this.status != CheckStatus.UpToDate) return;
                     }
                     await this.Play(LaunchMode.Online);
@@ -372,7 +372,7 @@ public sealed class MainWindow : Window
     private async Task Play(LaunchMode mode)
     {
         // An operation and a launch never overlap; each action checks work first, and the launch holds it too.
-        if (this.work is not null) return;         // An operation and a launch never run at once.
+        if (this.work is not null) return;
         this.work = new CancellationTokenSource();
         try
         {
@@ -454,7 +454,7 @@ public sealed class MainWindow : Window
         {
             // Apply runs on the thread pool; the same token cancels both the task start and the
             // apply.
-            await Task.Run(() => this.ctx!.Game.Apply(release, this.ctx.Feed, this.ctx.Download, reporter, token), token);
+            await Task.Run(() => this.ctx!.Game.Apply(release, this.ctx.Feed!, this.ctx.Download, reporter, token), token);
         }, e =>
         {
             if (e is OperationCanceledException) { this.Show(this.Base() with { Phase = Phase.UpdateAvailable, Latest = release.Release.Version, DownloadBytes = this.ctx.Game.DownloadEstimate(release), Busy = false, Note = "Stopped. The next Update carries on from where it stopped." }); return; }

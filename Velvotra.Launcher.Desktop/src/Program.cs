@@ -48,7 +48,7 @@ public static class Program
                     Text = message,
                     Foreground = new SolidColorBrush(Color.Parse("#cdd6f4")),
                     TextWrapping = TextWrapping.Wrap,
-                    Margin = new Avalonia.Thickness(20),
+                    Margin = new Thickness(20),
                 },
             };
             // A fresh setup that does not start the desktop lifetime. Run shows the error window

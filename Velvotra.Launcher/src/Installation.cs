@@ -428,9 +428,9 @@ public sealed class Installation {
         try {
             var path = Path.Combine(folder, "release.signed.json");
             var info = new FileInfo(path);
-            // Files over 16 MiB (16777216 bytes) and reparse points are refused before any byte is
+            // Files over Wire.MaxManifest (16 MiB) and reparse points are refused before any byte is
             // read.
-            if (!info.Exists || info.Length > 16777216L || (info.Attributes & FileAttributes.ReparsePoint) != 0)
+            if (!info.Exists || info.Length > Wire.MaxManifest || (info.Attributes & FileAttributes.ReparsePoint) != 0)
                 return null;
             return Wire.Decode<SignedRelease>(File.ReadAllBytes(path));
         } catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException
@@ -723,7 +723,7 @@ public sealed class Installation {
                 // Player files are merged before any delete. With no managed target, the merge
                 // throws on the first file it finds and the folder is kept; a folder with no
                 // player files merges with nothing to do.
-                MergeExtras(full, target, LabelOf(full), System.Threading.CancellationToken.None);
+                MergeExtras(full, target, LabelOf(full), CancellationToken.None);
             } catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException) {
                 LauncherLog.Write("Kept " + info.Name + ": its player files could not all be copied into the current version (" + e.Message + ")");
                 continue;

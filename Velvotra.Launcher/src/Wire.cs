@@ -37,8 +37,7 @@ public static class Wire
 	public static async Task<string> HashFile(string path, CancellationToken token = default)
 	{
 		await using var f = File.OpenRead(path);
-		var b = await SHA256.HashDataAsync(f, token);
-		return Convert.ToHexStringLower(b);
+		return Convert.ToHexStringLower(await SHA256.HashDataAsync(f, token));
 	}
 
 	/// <summary>Synchronous digest of an installed file. A shared read handle avoids failures while another handle is open.</summary>
@@ -58,7 +57,7 @@ public static class Wire
 	{
 		// Reject duplicate names: extension properties must not be ignorable.
 		using JsonDocument d = JsonDocument.Parse(bytes, new JsonDocumentOptions { MaxDepth = 24 });
-		CheckDuplicates<T>(d.RootElement);
+		CheckDuplicates(d.RootElement);
 		return JsonSerializer.Deserialize<T>(bytes, Json) ?? throw new InvalidDataException("Empty document.");
 	}
 
@@ -66,7 +65,7 @@ public static class Wire
 	/// Names are compared ordinally, so "path" and "Path" are distinct here and left for the
 	/// case-sensitive deserializer to reject.
 	/// </summary>
-	internal static void CheckDuplicates<T>(JsonElement e)
+	internal static void CheckDuplicates(JsonElement e)
 	{
 		if (e.ValueKind == JsonValueKind.Object)
 		{
@@ -74,12 +73,12 @@ public static class Wire
 			foreach (JsonProperty p in e.EnumerateObject())
 			{
 				if (!seen.Add(p.Name)) throw new InvalidDataException("Duplicate JSON property.");
-				CheckDuplicates<T>(p.Value);
+				CheckDuplicates(p.Value);
 			}
 		}
 		else if (e.ValueKind == JsonValueKind.Array)
 		{
-			foreach (JsonElement it in e.EnumerateArray()) CheckDuplicates<T>(it);
+			foreach (JsonElement it in e.EnumerateArray()) CheckDuplicates(it);
 		}
 	}
 
@@ -130,7 +129,7 @@ public static class Wire
 		if (!Version.TryParse(r.MinimumLauncher, out var needed) || needed > Version.Parse(LauncherVersion))
 			throw new InvalidDataException("This release needs a newer version of Velvotra. Download it from the official release page.");
 		// A replayed signed manifest must not remain installable forever, even with a newer sequence.
-		if (r.Expires <= r.Published || ((!installed && (r.Expires < DateTimeOffset.UtcNow || r.Published > DateTimeOffset.UtcNow.AddHours(24)))))
+		if (r.Expires <= r.Published || (!installed && (r.Expires < DateTimeOffset.UtcNow || r.Published > DateTimeOffset.UtcNow.AddHours(24))))
 			throw new InvalidDataException("This update description has expired or has an invalid date. You can still play your installed game.");
 		if (r.Notes == null || r.Notes.Length > 40 || r.Notes.Any(static n => n == null || n.Length > 1000) ||
 			r.Files == null || r.Files.Count is < 1 or > 100000) throw new InvalidDataException("Invalid release contents.");
