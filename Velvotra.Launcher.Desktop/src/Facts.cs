@@ -12,9 +12,9 @@ public sealed record Facts
     /// </summary>
     public Phase Phase { get; init; }
 
-    public string Installed { get; init; }  // "" = not installed
-    public string Previous { get; init; }  // "" = unknown
-    public string Latest { get; init; }  // "" = unknown
+    public string? Installed { get; init; }  // null = not installed
+    public string? Previous { get; init; }  // null = none
+    public string? Latest { get; init; }  // null = unknown
 
     // What a full update downloads, from the signed manifest.
     public long DownloadBytes { get; init; }
@@ -74,10 +74,10 @@ public sealed record Facts
     /// <summary>
     /// Has no initializer, so it is null, not empty, until set.
     /// </summary>
-    public string LastCheckVersion { get; init; }
+    public string? LastCheckVersion { get; init; }
 
     // A launcher update waiting for the player
-    public string LauncherNew { get; init; }
+    public string? LauncherNew { get; init; }
 
     public long LauncherBytes { get; init; }
 
