@@ -39,7 +39,7 @@ public sealed class MainWindow : Window
         }
         catch (Exception) { /* the icon is a nicety (a bad .ico resource must not kill the window) */ }
         this.Content = this.view;
-        this.view.Command += id => this.OnCommand(id);
+        this.view.Command += id => _ = this.OnCommand(id);
         this.view.DragCaption += e => { try { this.BeginMoveDrag(e); } catch (InvalidOperationException) { } };
         // The phase cycles through 28 steps at 110 ms, about 3.1 s per sweep.
         this.sweep.Tick += (_, _) => { this.view.SweepPhase = (this.view.SweepPhase + 1) % 28; this.view.InvalidateVisual(); };
@@ -640,7 +640,7 @@ public sealed class MainWindow : Window
         {
             // Enter and Space run the focused, enabled button; the command is not awaited.
             Btn? focused = this.view.State.Buttons.FirstOrDefault(b => b.Focus && b.Enabled);
-            if (focused is not null) { this.OnCommand(focused.Id); e.Handled = true; }
+            if (focused is not null) { _ = this.OnCommand(focused.Id); e.Handled = true; }
         }
         else if (e.Key == Key.PageDown) this.view.ScrollNotes(150);
         else if (e.Key == Key.PageUp) this.view.ScrollNotes(-150);
