@@ -42,7 +42,7 @@ public sealed class LauncherContext
         // A test configuration file replaces the built-in bootstrap entirely.
         var bootstrap = Wire.Decode<Bootstrap>(config is null ? input.ToArray() : File.ReadAllBytes(config));
 
-        var http = new Download(config is not null);
+        var download = new Download(config is not null);
         Uri? feed = null;
         if (!string.IsNullOrEmpty(bootstrap.Feed))
         {
@@ -50,7 +50,7 @@ public sealed class LauncherContext
             // replacing its last segment.
             feed = new Uri(bootstrap.Feed.TrimEnd('/') + "/");
             // An invalid feed throws here, so the caller records it as a startup error.
-            http.ValidateUri(feed);
+            download.ValidateUri(feed);
         }
 
         return new LauncherContext
@@ -59,7 +59,7 @@ public sealed class LauncherContext
             Config = config,
             Bootstrap = bootstrap,
             Feed = feed,
-            Download = http,
+            Download = download,
             Args = args,
             Self = new SelfUpdate(data, bootstrap.Trust, Paths.Platform),
             Game = new Installation(Path.Combine(data, "game"), bootstrap.Trust, Paths.Platform, null, "velvotra"),

@@ -25,7 +25,7 @@ public static class LauncherScreens
     /// Parts are truncated, not rounded, and under a minute the value never shows less than "1 s".
     /// For example, 125 s gives "2 min 5 s" and 3,725 s gives "1 h 2 min".
     /// </summary>
-    private static string Ago(TimeSpan t) => t.TotalSeconds < 60
+    private static string Duration(TimeSpan t) => t.TotalSeconds < 60
         ? $"{Math.Max(1, (int)t.TotalSeconds)} s"
         : t.TotalMinutes < 60 ? $"{(int)t.TotalMinutes} min {t.Seconds} s"
         : $"{(int)t.TotalHours} h {t.Minutes} min";
@@ -101,7 +101,7 @@ public static class LauncherScreens
         var installed = f.Installed ?? "No game";
         // Empty when no latest version is known; the LauncherUpdate and Starting screens test its
         // length to pick their wording.
-        var lat = f.Latest ?? "";
+        var latest = f.Latest ?? "";
         var paras = NotesOf(f.Notes);
         var section = f.NotesTitle;
 
@@ -133,33 +133,33 @@ public static class LauncherScreens
                 Icon = "flag",
                 Heading = $"Velvotra {installed} is up to date",
                 Sub = "Checked just now. Press Enter or click Play.",
-                ReadOuts = [new("Installed", installed, ""), new("Latest", lat, "· signed")],
+                ReadOuts = [new("Installed", installed, ""), new("Latest", latest, "· signed")],
                 Buttons = [new("play", "Play", true, true, true)],
                 Status1 = status1, Status2 = key, Led = ok.Led, Status3 = ok.Text,
             },
             Phase.UpdateAvailable => new ViewState
             {
                 Icon = "dial",
-                Heading = $"Update available: {lat}",
+                Heading = $"Update available: {latest}",
                 Sub = $"{MB(f.DownloadBytes)} to download: only the parts that changed. Your settings, binds, maps, demos and records stay.",
-                ReadOuts = [new("Installed", installed, ""), new("New", lat, $"· {MB(f.DownloadBytes)}")],
+                ReadOuts = [new("Installed", installed, ""), new("New", latest, $"· {MB(f.DownloadBytes)}")],
                 Buttons = [new("update", "Update", true, true, true)],
                 Status1 = status1, Status2 = key, Led = ok.Led, Status3 = ok.Text,
             },
             Phase.NotInstalled => new ViewState
             {
                 Icon = "dial",
-                Heading = $"Install Velvotra {lat}",
+                Heading = $"Install Velvotra {latest}",
                 Sub = $"{MB(f.DownloadBytes)} to download. Already have the game? Game > Find existing game… reuses its files.",
-                ReadOuts = [new("Installed", "none", ""), new("New", lat, $"· {MB(f.DownloadBytes)}")],
+                ReadOuts = [new("Installed", "none", ""), new("New", latest, $"· {MB(f.DownloadBytes)}")],
                 Buttons = [new("update", "Install", true, true, true)],
                 Status1 = status1, Status2 = key, Led = ok.Led, Status3 = ok.Text,
             },
-            Phase.Downloading => Downloading(f, installed, lat, status1),
+            Phase.Downloading => Downloading(f, installed, latest, status1),
             Phase.Verifying => new ViewState
             {
                 Icon = "gear",
-                Heading = $"Verifying {lat}…",
+                Heading = $"Verifying {latest}…",
                 Sub = $"Checking all {f.FilesTotal} files against the signed release before switching over.",
                 ReadOuts = [new("Checked", $"{f.FilesDone} of {f.FilesTotal} files", ""), new("Signed", $"key {f.Key}", "")],
                 Bar = new Bar(f.FilesTotal == 0 ? 0 : (int)Math.Floor(32.0 * f.FilesDone / f.FilesTotal), Detail: f.CurrentFile),
@@ -169,12 +169,12 @@ public static class LauncherScreens
             Phase.Done => new ViewState
             {
                 Icon = "flag",
-                Heading = $"{lat} is installed",
+                Heading = $"{latest} is installed",
                 Sub = f.Previous is null ? "Click Play when you're ready." : $"Click Play when you're ready. {f.Previous} is kept as the previous version.",
-                ReadOuts = [new("Installed", lat, ""), f.Previous is null ? new ReadOut("Signed", $"key {f.Key}", "") : new("Previous", f.Previous, "· kept")],
-                Bar = new Bar(32, Detail: "Done in " + Ago(f.Elapsed) + $" · {MB(f.Received)} downloaded, {f.FilesTotal} files verified."),
+                ReadOuts = [new("Installed", latest, ""), f.Previous is null ? new ReadOut("Signed", $"key {f.Key}", "") : new("Previous", f.Previous, "· kept")],
+                Bar = new Bar(32, Detail: "Done in " + Duration(f.Elapsed) + $" · {MB(f.Received)} downloaded, {f.FilesTotal} files verified."),
                 Buttons = [new("play", "Play", true, true, true)],
-                Status1 = lat + " installed", Status2 = key, Led = ok.Led, Status3 = ok.Text,
+                Status1 = latest + " installed", Status2 = key, Led = ok.Led, Status3 = ok.Text,
             },
             Phase.Offline => new ViewState
             {
@@ -208,9 +208,9 @@ public static class LauncherScreens
             Phase.LauncherUpdate when f.GamePending => new ViewState
             {
                 Icon = "dial",
-                Heading = f.Installed is null ? (lat.Length > 0 ? $"Install Velvotra {lat}" : "Install Velvotra") : (lat.Length > 0 ? $"Update available: {lat}" : "Update available"),
-                Sub = $"Velvotra updates itself first ({MB(f.LauncherBytes)}) and restarts, then {(lat.Length > 0 ? $"downloads {MB(f.DownloadBytes)} of the game" : "checks the game")}. Your settings, binds, maps, demos and records stay.",
-                ReadOuts = [new("Installed", f.Installed ?? "none", ""), lat.Length > 0 ? new ReadOut("New", lat, $"· {MB(f.DownloadBytes)}") : new("Program", f.LauncherNew ?? "", "· signed")],
+                Heading = f.Installed is null ? (latest.Length > 0 ? $"Install Velvotra {latest}" : "Install Velvotra") : (latest.Length > 0 ? $"Update available: {latest}" : "Update available"),
+                Sub = $"Velvotra updates itself first ({MB(f.LauncherBytes)}) and restarts, then {(latest.Length > 0 ? $"downloads {MB(f.DownloadBytes)} of the game" : "checks the game")}. Your settings, binds, maps, demos and records stay.",
+                ReadOuts = [new("Installed", f.Installed ?? "none", ""), latest.Length > 0 ? new ReadOut("New", latest, $"· {MB(f.DownloadBytes)}") : new("Program", f.LauncherNew ?? "", "· signed")],
                 Buttons = [new("update", f.Installed is null ? "Install" : "Update", true, true, true)],
                 Status1 = status1, Status2 = key, Led = ok.Led, Status3 = ok.Text,
             },
@@ -258,7 +258,7 @@ public static class LauncherScreens
                 Icon = "flag",
                 Heading = f.Skip ? "Up to date · starting Velvotra…" : "Starting Velvotra…",
                 Sub = f.Skip ? "\"Skip this window when up to date\" is on: the window closes as the game opens. It stays for an update or a problem." : "The window closes as the game opens.",
-                ReadOuts = [new("Installed", installed, ""), new("Latest", lat.Length > 0 ? lat : installed, lat.Length > 0 ? "· signed" : "")],
+                ReadOuts = [new("Installed", installed, ""), new("Latest", latest.Length > 0 ? latest : installed, latest.Length > 0 ? "· signed" : "")],
                 Bar = new Bar(32, Detail: "Hold Shift while starting Velvotra to keep this window open."),
                 Buttons = [new("play", "Play", true, false, true)],
                 Status1 = status1, Status2 = "Starting the game", Led = ok.Led, Status3 = ok.Text,
@@ -336,7 +336,7 @@ public static class LauncherScreens
         if (f.Note.Length > 0) v = v with { Sub = f.Note };
         // These are exactly the phases that show fixed help steps; only the other screens get a
         // scroll bar.
-        var interacting = f.Phase is not (Phase.Offline or Phase.VerifyFailed or Phase.UpdateFailed
+        var scrollBar = f.Phase is not (Phase.Offline or Phase.VerifyFailed or Phase.UpdateFailed
             or Phase.WaitingForGame or Phase.GameStillRunning or Phase.NoGameOffline or Phase.Extract);
         // The section heading is blanked when there are no paragraphs. Status1 falls back to the
         // installed-state text if an arm left it empty.
@@ -344,7 +344,7 @@ public static class LauncherScreens
         {
             Section = paras.Length == 0 ? "" : section,
             Notes = paras,
-            ScrollBar = interacting,
+            ScrollBar = scrollBar,
             Skip = f.Skip,
             SkipEnabled = !f.Busy,
             GameMenu = GameMenu(f),
@@ -360,14 +360,14 @@ public static class LauncherScreens
     /// </summary>
     private static ReadOut LastCheck(Facts f)
     {
-        if (f.LastCheck is not { } a) return new("Last check", "never");
-        var l = a.ToLocalTime();
-        var rel = l.Date == DateTime.Now.Date ? l.ToString("HH:mm", CultureInfo.InvariantCulture)
-            : l.ToString("MMM d", CultureInfo.InvariantCulture);
-        return new ReadOut("Last check", rel, f.LastCheckVersion is not null && f.LastCheckVersion == f.Installed ? "· up to date" : "");
+        if (f.LastCheck is not { } last) return new("Last check", "never");
+        var local = last.ToLocalTime();
+        var shown = local.Date == DateTime.Now.Date ? local.ToString("HH:mm", CultureInfo.InvariantCulture)
+            : local.ToString("MMM d", CultureInfo.InvariantCulture);
+        return new ReadOut("Last check", shown, f.LastCheckVersion is not null && f.LastCheckVersion == f.Installed ? "· up to date" : "");
     }
 
-    private static ViewState Downloading(Facts f, string old, string neu, string installedText)
+    private static ViewState Downloading(Facts f, string installed, string latest, string installedText)
     {
         // Clamped to 0–1 so a Received past the total can't overfill the bar; the value is 0 while
         // the total is unknown or not positive.
@@ -384,9 +384,9 @@ public static class LauncherScreens
         return new ViewState
         {
             Icon = "globe",
-            Heading = $"Updating to {neu}…",
+            Heading = $"Updating to {latest}…",
             Sub = "Downloading the changed parts. Cancel keeps what's already downloaded, so the next try carries on from here.",
-            ReadOuts = [new("Downloaded", $"{MB(f.Received).Replace(" MB", "")} of {MB(f.ReceivedTotal)}", ""), new("", speed, left is null ? "" : $"· about {Ago(left.Value)} left")],
+            ReadOuts = [new("Downloaded", $"{MB(f.Received).Replace(" MB", "")} of {MB(f.ReceivedTotal)}", ""), new("", speed, left is null ? "" : $"· about {Duration(left.Value)} left")],
             Bar = new Bar((int)Math.Floor(32 * frac), Detail: $"{pct}% · every piece is checked as it arrives."),
             Buttons = [new("cancel", "Cancel", false, f.CanCancel, false), new("busy", $"Updating {pct}%", true, false, false)],
             Status1 = installedText, Status2 = $"Downloading from {f.Host}", Led = Led.Green, Status3 = "Online",

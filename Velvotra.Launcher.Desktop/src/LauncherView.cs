@@ -213,8 +213,8 @@ public sealed class LauncherView : Control
             x += w;
         }
 
-        double ts = Kit.Width(this.state.Tray, 13, false);
-        Kit.Draw(g, this.state.Tray, 13, false, Kit.Muted, WW + X0 - ts - 12, top, 26);
+        double trayWidth = Kit.Width(this.state.Tray, 13, false);
+        Kit.Draw(g, this.state.Tray, 13, false, Kit.Muted, WW + X0 - trayWidth - 12, top, 26);
     }
 
     private void Body(DrawingContext g)
@@ -314,11 +314,11 @@ public sealed class LauncherView : Control
         if (this.state.Section.Length > 0)
         {
             y += 10;
-            double nw = Kit.Draw(g, this.state.Section, 12, true, Kit.Muted, 28, y, 22) - 1;
+            double sectionWidth = Kit.Draw(g, this.state.Section, 12, true, Kit.Muted, 28, y, 22) - 1;
 
-            double fx = 29 + nw + 7;
-            Kit.Fill(g, fx, y + 10, 613 - fx, 1, Kit.S(Kit.A(0, 0, 0, 0.6)));
-            Kit.Fill(g, fx, y + 11, 613 - fx, 1, Kit.S(Kit.A(255, 255, 255, 0.12)));
+            double ruleX = 29 + sectionWidth + 7;
+            Kit.Fill(g, ruleX, y + 10, 613 - ruleX, 1, Kit.S(Kit.A(0, 0, 0, 0.6)));
+            Kit.Fill(g, ruleX, y + 11, 613 - ruleX, 1, Kit.S(Kit.A(255, 255, 255, 0.12)));
             y += 24;
 
             // The pane stops at 531, clear of the footer at 543.
@@ -614,8 +614,8 @@ public sealed class LauncherView : Control
             glow.GradientStops.Add(new(Kit.C(core), 0));
             glow.GradientStops.Add(new(Kit.C(mid), 0.45));
             glow.GradientStops.Add(new(Kit.C(rim), 1));
-            var led2 = new Rect(led, top + 7, 10, 10);
-            g.DrawEllipse(glow, new Pen(Kit.S(Kit.A(0, 0, 0, 0.6))), led2.Center, 5, 5);
+            var bulb = new Rect(led, top + 7, 10, 10);
+            g.DrawEllipse(glow, new Pen(Kit.S(Kit.A(0, 0, 0, 0.6))), bulb.Center, 5, 5);
             led += 16;
         }
         Kit.Draw(g, this.state.Status3, 13, false, text, led, top, 24);
@@ -686,18 +686,18 @@ public sealed class LauncherView : Control
             }
 
             var row = new Rect(r.X + 3, y, r.Width - 6, 26);
-            bool bar = at == this.MenuHover && item.Enabled;
-            if (bar)
+            bool highlighted = at == this.MenuHover && item.Enabled;
+            if (highlighted)
             {
                 Kit.Fill(g, row, Kit.S(Kit.Acc));
             }
 
-            var color = !item.Enabled ? Kit.C("#808897") : bar ? Colors.White : Kit.Ink;
+            var color = !item.Enabled ? Kit.C("#808897") : highlighted ? Colors.White : Kit.Ink;
             Kit.Draw(g, item.Label, 14, false, color, row.X + 26, y, 26);
             if (item.Key.Length > 0)
             {
                 double keyw = Kit.Width(item.Key, 14, false);
-                Kit.Draw(g, item.Key, 14, false, bar ? Kit.C("#e8eef6") : Kit.Muted, row.Right - 12 - keyw, y, 26);
+                Kit.Draw(g, item.Key, 14, false, highlighted ? Kit.C("#e8eef6") : Kit.Muted, row.Right - 12 - keyw, y, 26);
             }
             this.Hit(row, "item:" + at, item.Enabled);
 

@@ -63,10 +63,10 @@ public sealed class MainWindow : Window
                 catch (Exception e) { LauncherLog.Write($"Self-update acknowledgment failed: {e.Message}"); }
             SelfUpdate self = context.Self;
             // CleanUp gets 30 s when this start follows a self-update, and 2 s otherwise.
-            TimeSpan downswing = TimeSpan.FromSeconds(context.SelfUpdated is not null ? 30 : 2);
+            TimeSpan cleanUpTime = TimeSpan.FromSeconds(context.SelfUpdated is not null ? 30 : 2);
             // Fire and forget on a worker thread. It only logs, and the local self keeps the
             // lambda off the window's fields.
-            _ = Task.Run(async () => { List<string> left = await self.CleanUp(downswing); if (left.Count > 0) LauncherLog.Write($"Left from a self-update (removed next time): {string.Join(", ", left)}"); });
+            _ = Task.Run(async () => { List<string> left = await self.CleanUp(cleanUpTime); if (left.Count > 0) LauncherLog.Write($"Left from a self-update (removed next time): {string.Join(", ", left)}"); });
             // After the game moved, installation.json is re-pointed at the right folder.
             try { if (context.Game.Rehome()) this.Show(this.Base() with { Phase = Phase.Checking }); }
             catch (Exception e) { LauncherLog.Write($"installation.json not re-pointed: {e.Message}"); }

@@ -129,25 +129,25 @@ public sealed class Installation {
     }
 
     public async Task<VerifiedRelease> Check(Uri feed, Download download, CancellationToken token) {
-        var app = State;
+        var state = State;
         var verified = Wire.Verify(await Fetch(download, new Uri(feed, Channel), token), Trust, Platform,
-            app.HighestSequence, false, Product);
+            state.HighestSequence, false, Product);
         // Early refusal without the lock: a release number already recorded with different files
         // is never accepted.
-        if (verified.Release.Sequence == app.HighestSequence && app.HighestId is not null && verified.Id != app.HighestId)
+        if (verified.Release.Sequence == state.HighestSequence && state.HighestId is not null && verified.Id != state.HighestId)
             throw new InvalidDataException("This release number was already used for different files. Your game was kept.");
         using (Lock()) {
-            var app2 = State;
+            var locked = State;
             // Re-read under the lock: another window may have raised the highest sequence since
             // the first read, so a lower sequence, or the same sequence with a different id, is
             // refused here before anything is saved.
-            if (verified.Release.Sequence < app2.HighestSequence
-                || verified.Release.Sequence == app2.HighestSequence && app2.HighestId is not null
-                && verified.Id != app2.HighestId)
+            if (verified.Release.Sequence < locked.HighestSequence
+                || verified.Release.Sequence == locked.HighestSequence && locked.HighestId is not null
+                && verified.Id != locked.HighestId)
                 throw new InvalidDataException("An older or conflicting update was served.");
             // The highest sequence and its id are saved before the release is returned, so a later
             // feed serving an older release is refused even if this one is never installed.
-            Save(app2 with { HighestSequence = verified.Release.Sequence, HighestId = verified.Id });
+            Save(locked with { HighestSequence = verified.Release.Sequence, HighestId = verified.Id });
         }
         return verified;
     }
