@@ -39,8 +39,8 @@ public static class Kit
         return image;
     }
 
-    // Raw bytes of an asset, for handing a paint resource (an IR table, say) to
-    // native code that, like the bitmaps, reads it straight from the package.
+    // Raw bytes of an asset (the window icon, the shortcut icon), read straight from
+    // the package like the bitmaps.
     public static byte[] AssetBytes(string name)
     {
         using Stream stream = AssetLoader.Open(Asset(name));
