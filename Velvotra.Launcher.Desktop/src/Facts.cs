@@ -19,16 +19,16 @@ public sealed record Facts
     // What a full update downloads, from the signed manifest.
     public long DownloadBytes { get; init; }
 
-    // The label above the release notes: where the next update comes from.
+    // The channel named in the read-outs: where the next update comes from.
     public string Channel { get; init; } =
         OperatingSystem.IsWindows() ? "Beta · Windows" : "Beta · Linux";
 
     public string Host { get; init; } = "updates.example";  // shown where checked
-    public string Key { get; init; } = "<beta-key>";  // a *remembered* key, "" = none
+    public string Key { get; init; } = "<beta-key>";  // the release signing key's id, shortened
 
-    public bool Unlocked { get; init; }  // an empty key is no key
+    public bool Unlocked { get; init; }  // Play is open while a slow check goes on
 
-    // Where the next update will come from, so it can be shown before applying.
+    // The heading above the release notes.
     public string NotesTitle { get; init; } = "";
 
     /// <summary>
@@ -65,7 +65,7 @@ public sealed record Facts
 
     public string FailSentence { get; init; } = "";
 
-    // How far the shutdown wait went; 0 = none in progress.
+    // How far a failed update got, in bytes; 0 = nothing received.
     public long StoppedAt { get; init; }
 
     // When the game was last checked, and what it said; null = never.

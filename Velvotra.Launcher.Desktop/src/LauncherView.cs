@@ -499,17 +499,17 @@ public sealed class LauncherView : Control
         // The skip region covers both the box and its label.
         this.Hit(new Rect(29, y + 6, 26 + skipWidth, 26), "skip", this.state.SkipEnabled);
 
-        var buttons = this.state.Buttons.Select(b =>
+        var widths = this.state.Buttons.Select(b =>
             Math.Max(b.Main ? 168.0 : 112.0, Kit.Width(b.Label, 15, b.Main) + 40)).ToArray();
         double gap = 10;
-        double total = buttons.Sum() + gap * Math.Max(0, buttons.Length - 1);
+        double total = widths.Sum() + gap * Math.Max(0, widths.Length - 1);
         // The buttons sit flush right, but never over the checkbox label.
         double x = Math.Max(613 - total, 55 + skipWidth + 20);
         for (int i = 0; i < this.state.Buttons.Length; i++)
         {
             var b = this.state.Buttons[i];
-            Pill(g, new Rect(x, y, buttons[i], 38), b);
-            x += buttons[i] + gap;
+            Pill(g, new Rect(x, y, widths[i], 38), b);
+            x += widths[i] + gap;
         }
     }
 
@@ -581,19 +581,19 @@ public sealed class LauncherView : Control
         // The middle pane takes whatever is left after the outer panes and the two 3-point gaps.
         double c2 = right - left - c1 - c3 - 6;
 
-        var a = new Rect(left, top, c1, 24);
-        var b = new Rect(left + c1 + 3, top, c2, 24);
-        var d = new Rect(b.Right + 3, top, c3, 24);
-        foreach (var rect in new[] { a, b, d })
+        var pane1 = new Rect(left, top, c1, 24);
+        var pane2 = new Rect(left + c1 + 3, top, c2, 24);
+        var pane3 = new Rect(pane2.Right + 3, top, c3, 24);
+        foreach (var rect in new[] { pane1, pane2, pane3 })
         {
             Kit.Thin(g, rect);
         }
 
         var text = Kit.C("#cdd3dd");
-        Kit.Draw(g, this.state.Status1, 13, false, text, a.X + 8, top, 24);
-        Kit.Draw(g, this.state.Status2, 13, false, text, b.X + 8, top, 24, null, 0, 1, Math.Max(1, b.Width - 16), true);
+        Kit.Draw(g, this.state.Status1, 13, false, text, pane1.X + 8, top, 24);
+        Kit.Draw(g, this.state.Status2, 13, false, text, pane2.X + 8, top, 24, null, 0, 1, Math.Max(1, pane2.Width - 16), true);
 
-        double led = d.X + 8;
+        double led = pane3.X + 8;
         if (lit)
         {
             // A radial gradient from a lit nucleus to a dark rim, and a one-pixel ring

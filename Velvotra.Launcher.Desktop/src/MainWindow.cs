@@ -90,7 +90,7 @@ public sealed class MainWindow : Window
         try { state = this.ctx.Game.State; }
         catch (Exception e) { return new Facts { Phase = Phase.Problem, ProblemHeading = "The installation record couldn't be read", ProblemSub = $"Keep this folder for recovery: {this.ctx.Game.Root} ({e.Message})", Busy = true }; }
         // Its notes are the fallback when no newer release is available.
-        VerifiedRelease? installed       = this.ctx.Game.InstalledRelease(state.Current);
+        VerifiedRelease? installed = this.ctx.Game.InstalledRelease(state.Current);
         string host = this.ctx.Feed?.Host ?? "updates.velvotra.example";
         // Base starts from the current Facts, so phase and progress fields carry over unless the
         // caller overrides them.
