@@ -267,7 +267,7 @@ public static class LauncherScreens
             {
                 Icon = "globe", IconDim = true,
                 Heading = "Velvotra isn't installed yet",
-                Sub = $"The update service didn't answer, so nothing can be downloaded now. Retry, or Game > Find existing game….",
+                Sub = "The update service didn't answer, so nothing can be downloaded now. Retry, or Game > Find existing game….",
                 ReadOuts = [new("Installed", "none", ""), LastCheck(f)],
                 Buttons = [new("retry", "Retry", true, true, true)],
                 Status1 = status1, Status2 = $"No answer from {f.Host}", Led = Led.Red, Status3 = "Offline",

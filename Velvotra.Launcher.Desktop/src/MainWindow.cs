@@ -479,7 +479,7 @@ public sealed class MainWindow : Window
     {
         string text = e.Message;
         if (text.Contains("free space", StringComparison.OrdinalIgnoreCase)) return ("E-SPACE", "not enough disk space", $"{text} You're still on {old}.");
-        if (text.Contains("Close Velvotra", StringComparison.Ordinal)) return ("E-RUNNING", "the game is running", $"Velvotra is running, so nothing was changed. Close it, then Try again.");
+        if (text.Contains("Close Velvotra", StringComparison.Ordinal)) return ("E-RUNNING", "the game is running", "Velvotra is running, so nothing was changed. Close it, then Try again.");
         if (text.Contains("Another Velvotra window", StringComparison.Ordinal)) return ("E-BUSY", "another window is open", "Another Velvotra window is using the game folder. Close it, then Try again.");
         if (e is InvalidDataException) return ("E-VERIFY", "failed verification", $"A downloaded piece failed its check, so nothing was installed. You're still on {old}.");
         // Any message containing "download" counts as a network failure, whatever its type.
